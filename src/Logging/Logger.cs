@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 
 namespace Google.Play.Games.Logging {
   /// <summary>
-  /// Writes one line a message to standard error, with the level and the enclosing type's name.
+  /// Writes a message to standard error as one line, with the level and the enclosing type's name.
   /// </summary>
   public sealed class Logger {
     private readonly string _typeName;
